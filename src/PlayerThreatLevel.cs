@@ -33,6 +33,16 @@ namespace PlayerThreatLevel
         }
     }
 
+    /// <summary>
+    /// Where the threat mask is saved: PerWorld keeps one per world, PerCharacter one that the
+    /// character carries into every world.
+    /// </summary>
+    internal enum ThreatScope
+    {
+        PerWorld,
+        PerCharacter
+    }
+
     [BepInPlugin(Guid, Name, Version)]
     [BepInDependency(ConfigSyncGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class PlayerThreatLevel : BaseUnityPlugin
@@ -201,7 +211,11 @@ namespace PlayerThreatLevel
             }
             // Saving writes the watched file. Because this happens outside the ignore window, it
             // can queue one reload.
-            if (added > 0) { cfg.Save(); }
+            if (added > 0)
+            {
+                cfg.Save();
+                Log.LogInfo("Registered " + added + " creature toggles.");
+            }
         }
 
         // Toggles for a creature, or true while nothing is registered yet.
@@ -266,6 +280,7 @@ namespace PlayerThreatLevel
                 BossInfo info = Bosses[guess];
                 Bosses.Remove(guess);
                 Bosses[key] = info;
+                Log.LogInfo("Deep North boss key detected: " + key);
             }
         }
 
@@ -280,6 +295,10 @@ namespace PlayerThreatLevel
             if (ConfigSyncAvailable)
             {
                 ConfigSyncCompat.Initialize(Guid, Name, Version);
+            }
+            else
+            {
+                Log.LogInfo("ConditionalConfigSync not found; configuration will not be synced from the server.");
             }
 
             // This entry is bound directly instead of through BindShared, so it is registered only
@@ -436,6 +455,7 @@ namespace PlayerThreatLevel
             try
             {
                 Config.Reload();
+                Log.LogInfo("Config reloaded.");
             }
             catch (Exception ex)
             {
