@@ -7,6 +7,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using ConditionalConfigSync;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Example
 {
@@ -83,6 +84,7 @@ namespace Example
             worldObjects.AddRange(scene.m_prefabs);
             sceneObject.SetActive(true);
             Terminal.InitTerminal();
+            AddWorldObject<EnemyHud>("EnemyHud");
 
             Dictionary<string, string> data = new Dictionary<string, string>();
             foreach (string line in ReadLines(CharacterFile()))
@@ -298,10 +300,13 @@ namespace Example
                 {
                     MonsterAI ai = c.GetComponent<MonsterAI>();
                     Character target = ai.GetTargetCreature();
-                    args.Context.AddString(string.Format(CultureInfo.InvariantCulture, "{0}: {1:0.0} m, {2}, {3}, target {4}",
+                    EnemyHud.HudData hud = EnemyHud.instance.GetHud(c);
+                    string mark = hud == null || !hud.m_alerted.activeSelf ? "none"
+                        : hud.m_alerted.GetComponent<Image>().color.Equals(Color.yellow) ? "yellow" : "red";
+                    args.Context.AddString(string.Format(CultureInfo.InvariantCulture, "{0}: {1:0.0} m, {2}, {3}, target {4}, mark {5}",
                         Utils.GetPrefabName(c.gameObject), Vector3.Distance(c.transform.position, at),
                         Heightmap.FindBiome(c.transform.position), ai.IsAlerted() ? "alerted" : "calm",
-                        target != null ? target.name : "none"));
+                        target != null ? target.name : "none", mark));
                 }
             });
             Command("quit", 0, args =>

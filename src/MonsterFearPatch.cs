@@ -103,6 +103,16 @@ namespace PlayerThreatLevel
             st.NextCheck = 0f;
         }
 
+        /// <summary>
+        /// True while the cached state has the monster fleeing from this player.
+        /// </summary>
+        internal static bool IsFleeingFrom(MonsterAI ai, Player player)
+        {
+            State st;
+            return ai != null && player != null && States.TryGetValue(ai, out st)
+                && st.ScaredOf == player && Time.time < st.AfraidUntil;
+        }
+
         private static Func<BaseAI, float, Vector3, bool> MakeFlee()
         {
             try

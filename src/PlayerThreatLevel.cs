@@ -767,4 +767,20 @@ namespace PlayerThreatLevel
             return names.Count > 0 ? string.Join(", ", names.ToArray()) : "none";
         }
     }
+
+    // With YellowWhenAfraid, the alert mark of a monster that is fleeing from the local player
+    // turns yellow; every other mark keeps its red.
+    [HarmonyPatch(typeof(EnemyHud), "UpdateHuds")]
+    internal static class EnemyHudPatch
+    {
+        private static void Postfix(Player player, Dictionary<Character, EnemyHud.HudData> ___m_huds)
+        {
+            foreach (EnemyHud.HudData hud in ___m_huds.Values)
+            {
+                bool afraid = PlayerThreatLevel.YellowWhenAfraid
+                    && MonsterFearPatch.IsFleeingFrom(hud.m_ai as MonsterAI, player);
+                hud.m_alerted.GetComponent<Image>().color = afraid ? Color.yellow : Color.red;
+            }
+        }
+    }
 }

@@ -466,3 +466,67 @@ public class Terminal : MonoBehaviour
         Console.WriteLine(text);
     }
 }
+
+/// <summary>
+/// The enemy HUD: an entry for each creature near the local player, whose alert mark, red, shows
+/// while the creature's AI is alerted.
+/// </summary>
+public class EnemyHud : MonoBehaviour
+{
+    public class HudData
+    {
+        public Character m_character;
+        public BaseAI m_ai;
+        public GameObject m_alerted;
+    }
+
+    public static EnemyHud instance;
+    public float m_maxShowDistance = 30f;
+    private readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+
+    private void Awake() { instance = this; }
+
+    private void OnDestroy() { if (instance == this) { instance = null; } }
+
+    private void Update() { UpdateHuds(Player.m_localPlayer, Time.deltaTime); }
+
+    /// <summary>
+    /// The entry of a creature near the local player, or null.
+    /// </summary>
+    public HudData GetHud(Character c)
+    {
+        HudData hud;
+        return m_huds.TryGetValue(c, out hud) ? hud : null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateHuds(Player player, float dt)
+    {
+        foreach (Character c in m_huds.Keys.ToList())
+        {
+            if (player == null || !Character.GetAllCharacters().Contains(c)
+                || Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance)
+            {
+                Destroy(m_huds[c].m_alerted);
+                m_huds.Remove(c);
+            }
+        }
+        if (player == null) { return; }
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            BaseAI ai = c.GetComponent<BaseAI>();
+            if (ai == null || m_huds.ContainsKey(c)
+                || Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance)
+            {
+                continue;
+            }
+            GameObject mark = new GameObject("Alerted");
+            mark.AddComponent<Image>().color = Color.red;
+            m_huds[c] = new HudData { m_character = c, m_ai = ai, m_alerted = mark };
+        }
+        foreach (HudData hud in m_huds.Values)
+        {
+            hud.m_alerted.SetActive(hud.m_ai.IsAlerted());
+        }
+    }
+}
