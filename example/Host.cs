@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Bootstrap;
 using ConditionalConfigSync;
@@ -29,7 +30,6 @@ namespace Example
         {
             this.prefabsFile = prefabsFile;
             terminal = new GameObject("Console").AddComponent<Terminal>();
-            RegisterCommands();
         }
 
         /// <summary>
@@ -56,9 +56,22 @@ namespace Example
         /// </summary>
         public static void LoadPlugins(string serverConfig)
         {
-            if (serverConfig != null) { LoadPlugin(typeof(ConditionalConfigSyncPlugin)); }
+            if (serverConfig != null) { InstallConfigSync(); }
             LoadPlugin(typeof(PlayerThreatLevel.PlayerThreatLevel));
-            if (serverConfig != null) { ConfigSync.ApplyServerConfig(serverConfig); }
+            if (serverConfig != null) { SyncFromServer(serverConfig); }
+        }
+
+        // Kept apart, so that without a server the library is never loaded.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void InstallConfigSync()
+        {
+            LoadPlugin(typeof(ConditionalConfigSyncPlugin));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SyncFromServer(string serverConfig)
+        {
+            ConfigSync.ApplyServerConfig(serverConfig);
         }
 
         /// <summary>
@@ -84,6 +97,7 @@ namespace Example
             worldObjects.AddRange(scene.m_prefabs);
             sceneObject.SetActive(true);
             Terminal.InitTerminal();
+            RegisterCommands();
             AddWorldObject<EnemyHud>("EnemyHud");
 
             Dictionary<string, string> data = new Dictionary<string, string>();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using Example;
 using UnityEngine;
@@ -12,22 +13,20 @@ namespace PlayerThreatLevel.Tests
 {
     /// <summary>
     /// The plugin patches the process once: it is loaded once, in a folder of its own, with the
-    /// console captured, and every test opens a fresh world in the same host.
+    /// console captured, and every test opens a fresh world.
     /// </summary>
     public sealed class HostFixture
     {
+        public static readonly string Prefabs = Path.Combine(AppContext.BaseDirectory, "prefabs.txt");
         public readonly StringWriter Output = new StringWriter();
-        public readonly Host Host;
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "ptl-tests-" + Guid.NewGuid().ToString("N"));
 
         public HostFixture()
         {
-            string prefabs = Path.Combine(AppContext.BaseDirectory, "prefabs.txt");
-            Directory.CreateDirectory(Folder);
-            Directory.SetCurrentDirectory(Folder);
+            string folder = Path.Combine(Path.GetTempPath(), "ptl-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Directory.SetCurrentDirectory(folder);
             Console.SetOut(Output);
             Host.LoadPlugins(null);
-            Host = new Host(prefabs);
         }
     }
 
@@ -44,24 +43,34 @@ namespace PlayerThreatLevel.Tests
     {
         private static int worlds;
         private readonly List<Action> restore = new List<Action>();
-        protected readonly HostFixture Fixture;
+        private readonly HostFixture fixture;
+        private Host host;
 
         protected HostTest(HostFixture fixture)
         {
-            Fixture = fixture;
+            this.fixture = fixture;
             Open();
         }
 
-        protected static Player Me { get { return global::Player.m_localPlayer; } }
+        protected static global::Player Me { get { return global::Player.m_localPlayer; } }
 
         protected static ConfigFile Config { get { return PlayerThreatLevel.Instance.Config; } }
 
         /// <summary>
-        /// Opens a world of its own, with a fresh character, and cheats on.
+        /// Opens a world with the given prefab lines (default: the example's), a fresh world and
+        /// character unless named, and cheats on.
         /// </summary>
-        protected void Open(string world = null, string character = null)
+        protected void Open(string world = null, string character = null, params string[] prefabs)
         {
-            Fixture.Host.Open(world ?? "World" + ++worlds, character ?? "Char" + worlds);
+            host?.Close();
+            string file = HostFixture.Prefabs;
+            if (prefabs.Length > 0)
+            {
+                file = Path.GetFullPath("prefabs-" + ++worlds + ".txt");
+                File.WriteAllLines(file, prefabs.Append("Player Players 0"));
+            }
+            host = new Host(file);
+            host.Open(world ?? "World" + ++worlds, character ?? "Char" + worlds);
             Terminal.m_cheat = true;
         }
 
@@ -70,12 +79,12 @@ namespace PlayerThreatLevel.Tests
         /// </summary>
         protected string Run(params string[] lines)
         {
-            Fixture.Output.GetStringBuilder().Clear();
+            fixture.Output.GetStringBuilder().Clear();
             foreach (string line in lines)
             {
-                Fixture.Host.Run(line);
+                host.Run(line);
             }
-            return Fixture.Output.ToString();
+            return fixture.Output.ToString();
         }
 
         /// <summary>
@@ -94,16 +103,28 @@ namespace PlayerThreatLevel.Tests
             return Character.GetAllCharacters().Find(c => !(c is global::Player) && Utils.GetPrefabName(c.gameObject) == prefab);
         }
 
-        protected static float Distance(Character c)
+        protected static float Distance(string prefab)
         {
-            return Vector3.Distance(c.transform.position, Me.transform.position);
+            return Vector3.Distance(Creature(prefab).transform.position, Me.transform.position);
+        }
+
+        /// <summary>
+        /// Spawns a monster at a distance, lets it live a second, and tells whether it ran away.
+        /// </summary>
+        protected bool Flees(string spawn, float seconds = 1f)
+        {
+            string prefab = spawn.Split(' ')[0];
+            Run("spawn " + spawn);
+            float before = Distance(prefab);
+            Run("wait " + seconds);
+            return Distance(prefab) > before;
         }
 
         public void Dispose()
         {
             restore.Reverse();
             restore.ForEach(r => r());
-            Fixture.Host.Close();
+            host.Close();
         }
     }
 }
