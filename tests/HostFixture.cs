@@ -88,6 +88,11 @@ namespace PlayerThreatLevel.Tests
         }
 
         /// <summary>
+        /// What was printed since the last Run began.
+        /// </summary>
+        protected string Printed { get { return fixture.Output.ToString(); } }
+
+        /// <summary>
         /// Sets a bound setting for this test only.
         /// </summary>
         protected void Set<T>(string section, string key, T value)
