@@ -10,13 +10,26 @@ using Xunit;
 namespace PlayerThreatLevel.Tests
 {
     /// <summary>
-    /// Jobs 2 and 10: the config file reloaded while the game runs, and settings synced from a
-    /// server.
+    /// Jobs 1, 2 and 10: the settings bound at load, the config file reloaded while the game runs,
+    /// and settings synced from a server.
     /// </summary>
     public sealed class ConfigTests : HostTest
     {
         public ConfigTests(HostFixture fixture) : base(fixture)
         {
+        }
+
+        [Fact]
+        public void AwakeBindsEverySectionIntoTheConfigFileAndPatchesTheGame()
+        {
+            string file = File.ReadAllText(Config.ConfigFilePath);
+            Assert.EndsWith(Path.Combine("BepInEx", "config", "com.drabevex.playerthreatlevel.cfg"), Config.ConfigFilePath);
+            foreach (string section in new[] { "[General]", "[Fear]", "[Progress]", "[Messages]", "[Creatures]" })
+            {
+                Assert.Contains(section, file);
+            }
+            Assert.Contains("Lock Configuration = True", file);
+            Assert.Contains("Threat level 0/8", Run("threat"));
         }
 
         private static void Edit(string key, string value)
