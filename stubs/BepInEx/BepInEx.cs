@@ -133,12 +133,11 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, string description)
+        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, string description)
         {
             ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description;
         }
 
@@ -147,8 +146,6 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
 
         public Type SettingType { get; }
-
-        public object DefaultValue { get; }
 
         public string Description { get; }
 
@@ -181,7 +178,7 @@ namespace BepInEx.Configuration
         private T value;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, string description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+            : base(configFile, definition, typeof(T), description)
         {
             value = defaultValue;
         }
@@ -244,15 +241,7 @@ namespace BepInEx.Configuration
             if (entries.TryGetValue(definition, out existing)) { return (ConfigEntry<T>)existing; }
             ConfigEntry<T> entry = new ConfigEntry<T>(this, definition, defaultValue, description);
             entries[definition] = entry;
-            string text;
-            if (OrphanedEntries.TryGetValue(definition, out text))
-            {
-                OrphanedEntries.Remove(definition);
-                bool save = SaveOnConfigSet;
-                SaveOnConfigSet = false;
-                entry.SetSerializedValue(text);
-                SaveOnConfigSet = save;
-            }
+            TakeFileValue(entry);
             if (SaveOnConfigSet) { Save(); }
             return entry;
         }
@@ -262,20 +251,25 @@ namespace BepInEx.Configuration
         /// </summary>
         public void Reload()
         {
+            Read();
+            foreach (ConfigEntryBase entry in entries.Values)
+            {
+                TakeFileValue(entry);
+            }
+        }
+
+        /// <summary>
+        /// Sets an entry to the value read from the file for it, if any, without saving.
+        /// </summary>
+        private void TakeFileValue(ConfigEntryBase entry)
+        {
+            string text;
+            if (!OrphanedEntries.Remove(entry.Definition, out text)) { return; }
             bool save = SaveOnConfigSet;
             SaveOnConfigSet = false;
             try
             {
-                Read();
-                foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> entry in entries)
-                {
-                    string text;
-                    if (OrphanedEntries.TryGetValue(entry.Key, out text))
-                    {
-                        OrphanedEntries.Remove(entry.Key);
-                        entry.Value.SetSerializedValue(text);
-                    }
-                }
+                entry.SetSerializedValue(text);
             }
             finally
             {

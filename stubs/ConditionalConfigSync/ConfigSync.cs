@@ -28,11 +28,8 @@ namespace ConditionalConfigSync
 
         public ConfigSync(string name)
         {
-            Name = name;
             All.Add(this);
         }
-
-        public string Name { get; }
 
         public string DisplayName { get; set; }
 

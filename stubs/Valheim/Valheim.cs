@@ -211,8 +211,6 @@ public class ZDO
 
     public ZDO(long owner) { m_owner = owner; }
 
-    public long GetOwner() { return m_owner; }
-
     public void SetOwner(long owner) { m_owner = owner; }
 
     public bool IsOwner() { return ZNet.instance != null && m_owner == ZNet.instance.GetUID(); }
@@ -417,15 +415,12 @@ public class Terminal : MonoBehaviour
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
             Command = command;
-            Description = description;
             Action = action;
             IsCheat = isCheat;
             commands[command] = this;
         }
 
         public string Command { get; }
-
-        public string Description { get; }
 
         public ConsoleEvent Action { get; }
 
@@ -475,7 +470,6 @@ public class EnemyHud : MonoBehaviour
 {
     public class HudData
     {
-        public Character m_character;
         public BaseAI m_ai;
         public GameObject m_alerted;
     }
@@ -522,7 +516,7 @@ public class EnemyHud : MonoBehaviour
             }
             GameObject mark = new GameObject("Alerted");
             mark.AddComponent<Image>().color = Color.red;
-            m_huds[c] = new HudData { m_character = c, m_ai = ai, m_alerted = mark };
+            m_huds[c] = new HudData { m_ai = ai, m_alerted = mark };
         }
         foreach (HudData hud in m_huds.Values)
         {
