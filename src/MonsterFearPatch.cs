@@ -175,8 +175,8 @@ namespace PlayerThreatLevel
                 if (p == null || p.IsDead()) continue;
                 if (ignoredPlayerId != 0 && p.GetPlayerID() == ignoredPlayerId) continue;
 
-                int provinceMask = Threat.GetMask(p);
-                int level = Threat.Level(provinceMask);
+                int mask = Threat.GetMask(p);
+                int level = Threat.Level(mask);
                 if (level <= 0) continue;
 
                 // Level 1 gets BaseFearRadius; each extra level adds FearRadiusPerLevel. With 10
@@ -194,7 +194,7 @@ namespace PlayerThreatLevel
                 }
                 // The player must have beaten the boss of the biome the monster stands in, not
                 // just any boss.
-                if ((provinceMask & (int)biome) == 0) continue;
+                if ((mask & (int)biome) == 0) continue;
 
                 best = p;
                 bestDist = dist;
