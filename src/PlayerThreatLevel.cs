@@ -92,7 +92,7 @@ namespace PlayerThreatLevel
             { "defeated_goblinking",new BossInfo(Heightmap.Biome.Plains,   "Plains",        "Yagluth") },
             { "defeated_queen",   new BossInfo(Heightmap.Biome.Mistlands,  "Mistlands",     "The Queen") },
             { "defeated_fader",   new BossInfo(Heightmap.Biome.AshLands,   "Ashlands",      "Fader") },
-            { "defeated_frozenking", new BossInfo(Heightmap.Biome.DeepNorth, "Deep North",  "Kall Fimbulbringer") }
+            { DeepNorthGuessKey, new BossInfo(Heightmap.Biome.DeepNorth, "Deep North",  "Kall Fimbulbringer") }
         };
 
         internal const string DeepNorthGuessKey = "defeated_frozenking";
@@ -587,7 +587,7 @@ namespace PlayerThreatLevel
         /// hash of the same text.
         /// </summary>
         private const string SaveKey = "ThreatLevel_BiomeMask";
-        private static readonly int ZdoKey = "ThreatLevel_BiomeMask".GetStableHashCode();
+        private static readonly int ZdoKey = SaveKey.GetStableHashCode();
 
         /// <summary>
         /// PerWorld appends the world UID, giving for example "ThreatLevel_BiomeMask_12345", or
