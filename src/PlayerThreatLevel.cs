@@ -269,7 +269,7 @@ namespace PlayerThreatLevel
             {
                 if (unknown.Count > 1)
                 {
-                    Log.LogWarning("Found several unknown boss keys (" + string.Join(", ", new List<string>(unknown).ToArray()) + "); keeping '" + guess + "' for the Deep North.");
+                    Log.LogWarning("Found several unknown boss keys (" + string.Join(", ", unknown) + "); keeping '" + guess + "' for the Deep North.");
                 }
                 return;
             }
@@ -764,7 +764,7 @@ namespace PlayerThreatLevel
                 }
             }
             // An empty mask gives "none", never an empty string.
-            return names.Count > 0 ? string.Join(", ", names.ToArray()) : "none";
+            return names.Count > 0 ? string.Join(", ", names) : "none";
         }
     }
 

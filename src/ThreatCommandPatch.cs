@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using HarmonyLib;
 
 namespace PlayerThreatLevel
@@ -25,9 +24,7 @@ namespace PlayerThreatLevel
                         if (arg == "reset") Threat.SetMask(player, 0);
                         else if (arg == "creatures")
                         {
-                            // Copies the list before joining, so any sequence DisabledCreatures
-                            // returns can be shown.
-                            string names = string.Join(", ", new List<string>(PlayerThreatLevel.DisabledCreatures()).ToArray());
+                            string names = string.Join(", ", PlayerThreatLevel.DisabledCreatures());
                             args.Context.AddString("Creatures that ignore threat: " + (names.Length == 0 ? "none" : names));
                             return;
                         }
