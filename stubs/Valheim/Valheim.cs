@@ -391,7 +391,6 @@ public class Terminal : MonoBehaviour
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>(StringComparer.OrdinalIgnoreCase);
     public static bool m_cheat;
-    private static bool m_terminalInitialized;
 
     public class ConsoleEventArgs
     {
@@ -428,13 +427,11 @@ public class Terminal : MonoBehaviour
     }
 
     /// <summary>
-    /// Runs once; commands are registered after it.
+    /// Where the game sets up its console; a plugin registers its own commands after it.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InitTerminal()
     {
-        if (m_terminalInitialized) { return; }
-        m_terminalInitialized = true;
     }
 
     public void TryRunCommand(string text)
